@@ -23,14 +23,14 @@ namespace QuaroTro.Backend.Controllers
             _deviceManager = DeviceManager.Instance;
         }
 
-        private static string NormalizeResponse(string response)
+        internal static string NormalizeResponse(string response)
         {
             // The result is trimmed both before and after removing "#", so " 1# " and "1#\r\n"
             // both normalize to "1". A null input becomes an empty string.
             return (response ?? string.Empty).Trim().TrimEnd('#').Trim();
         }
 
-        private static bool IsSuccessAck(string response)
+        internal static bool IsSuccessAck(string response)
         {
             // Commands that acknowledge with a bare "1" succeed only on an exact match after
             // normalization.
@@ -64,7 +64,7 @@ namespace QuaroTro.Backend.Controllers
                    (degrees < 90 || (minutes == 0 && seconds == 0));
         }
 
-        private static bool TryGetFiniteDouble(Dictionary<string, object> data, string key, out double value)
+        internal static bool TryGetFiniteDouble(Dictionary<string, object> data, string key, out double value)
         {
             value = 0;
             // Missing keys and null values are treated as absent rather than as zero.
@@ -109,7 +109,7 @@ namespace QuaroTro.Backend.Controllers
                 roundedSeconds % 60L);
         }
 
-        private static string FormatGotoDec(double degrees)
+        internal static string FormatGotoDec(double degrees)
         {
             // 90 degrees is 324000 arcseconds, the largest value the formatted declination may
             // show.
@@ -234,7 +234,7 @@ namespace QuaroTro.Backend.Controllers
             return Math.Asin(Math.Max(-1.0, Math.Min(1.0, sinAlt))) / degreesToRadians;
         }
 
-        private static bool TryParseOnStepCoordinate(
+        internal static bool TryParseOnStepCoordinate(
             string response,
             int maxDegrees,
             out double value)
@@ -309,7 +309,7 @@ namespace QuaroTro.Backend.Controllers
             }
         }
 
-        private bool TryReadMountLocation(out double latitude, out double eastLongitude)
+        internal bool TryReadMountLocation(out double latitude, out double eastLongitude)
         {
             latitude = 0;
             eastLongitude = 0;

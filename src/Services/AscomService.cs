@@ -43,7 +43,6 @@ namespace QuaroTro.Backend.Services
                     return ProgIdOnStep;
                 case "quarotro":
                 case "triton":
-                case "quarotro":
                     return ProgIdQuaroTro;
                 default:
                     return ProgIdQuaroTro;
@@ -227,9 +226,9 @@ namespace QuaroTro.Backend.Services
 
             return new
             {
-                registered = isRegistered,
+                available = isRegistered,
                 version = version,
-                profileId = progId
+                progId = progId
             };
         }
 

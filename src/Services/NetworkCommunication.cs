@@ -152,7 +152,7 @@ namespace QuaroTro.Backend.Services
                         {
                             byte[] readBuffer = new byte[1024];
                             int bytesRead = _stream.Read(readBuffer, 0, readBuffer.Length);
-                            string result = System.Text.Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim();
+                            string result = System.Text.Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim().TrimEnd('#');
 
                             Console.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] ← 接收: {result}");
                             return result;
