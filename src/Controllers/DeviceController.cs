@@ -305,7 +305,7 @@ namespace QuaroTro.Backend.Controllers
             return Apply(data, commands =>
             {
                 string text = data.ContainsKey("dateTime") ? data["dateTime"]?.ToString() : null;
-                if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime local))
+                if (!DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset local))
                     return "日期时间格式无效";
                 if (!ControlController.TryGetFiniteDouble(data, "utcOffsetMinutes", out double offsetMinutes))
                     return "时区偏移无效";
@@ -315,8 +315,10 @@ namespace QuaroTro.Backend.Controllers
                 string offset = string.Format(CultureInfo.InvariantCulture, "{0}{1:00}:{2:00}",
                     mountOffset < 0 ? '-' : '+', Math.Abs(mountOffset) / 60, Math.Abs(mountOffset) % 60);
                 commands.Add(($":SG{offset}#", "时区", offset));
-                commands.Add(($":SL{local.ToString("HH:mm:ss", CultureInfo.InvariantCulture)}#", "时间", local.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
-                commands.Add(($":SC{local.ToString("MM/dd/yy", CultureInfo.InvariantCulture)}#", "日期", local.ToString("MM/dd/yy", CultureInfo.InvariantCulture)));
+                string time = local.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+                string date = local.ToString("MM/dd/yy", CultureInfo.InvariantCulture);
+                commands.Add(($":SL{time}#", "时间", time));
+                commands.Add(($":SC{date}#", "日期", date));
                 return null;
             });
         }

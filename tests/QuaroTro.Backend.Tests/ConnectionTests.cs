@@ -1,9 +1,4 @@
 using System.IO.Ports;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
-using OnStepSimulator;
 using Xunit;
 
 namespace QuaroTro.Backend.Tests
@@ -51,26 +46,27 @@ namespace QuaroTro.Backend.Tests
         [Fact]
         public void PeerThatIsNotOnStepIsRefused()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
+            using (var peer = new FakePeer("LX200"))
             {
-                using (var client = listener.AcceptTcpClient())
-                {
-                    var stream = client.GetStream();
-                    while (stream.ReadByte() >= 0)
-                        if (client.Available == 0) stream.Write(Encoding.ASCII.GetBytes("LX200#"), 0, 6);
-                }
-            }) { IsBackground = true }.Start();
-            try
-            {
-                var result = Api.Post("api/connection/connect", new { type = "network", ip = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port });
+                var result = Api.Post("api/connection/connect", new { type = "network", ip = "127.0.0.1", port = peer.Port });
                 Api.FailsWith("设备验证失败：未识别为 OnStep 设备 (返回: LX200)", result);
                 Assert.Equal(false, Api.Get("api/connection/status")["isConnected"]);
             }
-            finally
+        }
+
+        [Fact]
+        public void SerialMountThatFallsSilentIsDisconnectedAfterThreeTimeouts()
+        {
+            using (var peer = new FakePeer("On-Step", "4.24s", "nNpHE"))
+            using (var bridge = new SerialBridge(peer.Port))
             {
-                listener.Stop();
+                Api.Succeeds(Api.Post("api/connection/connect", new { type = "serial", port = bridge.Port }));
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Equal(true, Api.Get("api/connection/status")["isConnected"]);
+                    Assert.Equal(false, Api.Post("api/device/debugcommand", new { command = ":GVP#" })["success"]);
+                }
+                Assert.Equal(false, Api.Get("api/connection/status")["isConnected"]);
             }
         }
 

@@ -41,6 +41,8 @@ namespace QuaroTro.Backend.Tests
                 Assert.Equal(false, telemetry.Field("status")["atHome"]);
 
                 Api.FailsWith("赤经或赤纬坐标格式无效", Api.Post("api/control/goto", new { ra = meridianRa, dec = "45*30:00" }));
+                Api.FailsWith("赤经或赤纬坐标格式无效", Api.Post("api/control/goto", new { ra = "24:00:00", dec = "+45*30:00" }));
+                Api.FailsWith("赤经或赤纬坐标格式无效", Api.Post("api/control/goto", new { ra = meridianRa, dec = "+90*00:01" }));
             }
         }
 

@@ -114,4 +114,39 @@ namespace QuaroTro.Backend.Tests
             _socat.WaitForExit();
         }
     }
+
+    /// <summary>A TCP peer that answers each command with the next of its replies, then stays silent.</summary>
+    internal sealed class FakePeer : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public FakePeer(params string[] replies)
+        {
+            _listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var client = _listener.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        int answered = 0, b;
+                        while ((b = stream.ReadByte()) >= 0)
+                        {
+                            if (b != '#' || answered == replies.Length) continue;
+                            byte[] bytes = Encoding.ASCII.GetBytes(replies[answered++] + "#");
+                            stream.Write(bytes, 0, bytes.Length);
+                        }
+                    }
+                }
+                catch (Exception ex) when (ex is SocketException || ex is IOException)
+                {
+                    // listener stopped or peer closed
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
 }
