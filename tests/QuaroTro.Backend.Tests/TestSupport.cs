@@ -42,9 +42,9 @@ namespace QuaroTro.Backend.Tests
         {
             var request = new HttpRequestMessage(method, BaseUrl.Value + path.TrimStart('/'))
             {
-                Content = new StringContent(body == null ? string.Empty : Json.Serialize(body), Encoding.UTF8, "application/json")
+                Content = method == HttpMethod.Get ? null
+                    : new StringContent(body == null ? string.Empty : Json.Serialize(body), Encoding.UTF8, "application/json")
             };
-            if (method == HttpMethod.Get) request.Content = null;
             using (var response = Client.SendAsync(request).Result)
             {
                 string text = response.Content.ReadAsStringAsync().Result;
