@@ -75,8 +75,17 @@ namespace QuaroTro.Backend
 
             try
             {
+                // 仅本机页面可跨域调用；其他来源的网页一律拒绝
+                var origin = request.Headers["Origin"];
+                if (origin != null && !(Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback))
+                {
+                    response.StatusCode = 403;
+                    SendJsonResponse(response, new { error = "不允许的请求来源", origin = origin });
+                    return;
+                }
+
                 // Set CORS headers
-                response.Headers.Add("Access-Control-Allow-Origin", "*");
+                response.Headers.Add("Access-Control-Allow-Origin", origin ?? "*");
                 response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, PUT, DELETE, OPTIONS");
                 response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
 
@@ -345,8 +354,16 @@ namespace QuaroTro.Backend
             catch (Exception ex)
             {
                 Console.WriteLine($"✗ 处理请求失败: {ex.Message}");
-                response.StatusCode = 500;
-                SendJsonResponse(response, new { error = ex.Message, stackTrace = ex.StackTrace });
+                try
+                {
+                    response.StatusCode = 500;
+                    SendJsonResponse(response, new { error = ex.Message, stackTrace = ex.StackTrace });
+                }
+                catch
+                {
+                    // 响应头已发出或客户端已断开
+                    response.Abort();
+                }
             }
         }
 

@@ -507,6 +507,9 @@ namespace QuaroTro.Backend.Controllers
                         return new { success = false, error = "未知的移动方向" };
                 }
                 
+                // 请求带速度时先切换移动速率（:R0 … :R9）
+                if (data.ContainsKey("speed"))
+                    _deviceManager.SendCommand($":R{speed}");
                 _deviceManager.SendCommand(command);
                 
                 return new 

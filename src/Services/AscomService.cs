@@ -440,6 +440,10 @@ namespace QuaroTro.Backend.Services
                 {
                     Console.WriteLine($"[ASCOM] 使用驱动 ProgID: {progId} (ascomDriver={ascomDriver})");
 
+                    // 再次连接前先释放上一次的驱动（已连接或连接失败遗留的）
+                    if (_telescope != null)
+                        Disconnect();
+
                     // The types are looked up again here, so Connect works even when
                     // IsAscomAvailable was never called.
                     _telescopeType = Type.GetType("ASCOM.DriverAccess.Telescope, ASCOM.DriverAccess");
@@ -573,9 +577,8 @@ namespace QuaroTro.Backend.Services
             {
                 try
                 {
-                    // The driver is released only when a connection succeeded. A driver object
-                    // left from a failed connect is not disposed here.
-                    if (_telescope != null && _isConnected)
+                    // A driver object left from a failed connect is released here too.
+                    if (_telescope != null)
                     {
                         _telescope.Connected = false;
                         _telescope.Dispose();
@@ -646,7 +649,7 @@ namespace QuaroTro.Backend.Services
         {
             // This asks the driver live as well as checking the cached flag, so a link dropped on
             // the device side reads as false even while _isConnected is still true.
-            get { return _isConnected && (_telescope != null && _telescope.Connected); }
+            get { lock (_lock) { return _isConnected && (_telescope != null && _telescope.Connected); } }
         }
 
         /// <summary>

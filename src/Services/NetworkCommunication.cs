@@ -33,9 +33,10 @@ namespace QuaroTro.Backend.Services
             {
                 try
                 {
-                    // Reconnecting tears down the old client first. Disconnect takes the same lock
-                    // again, which is allowed because Monitor locks are re-entrant.
-                    if (_client != null && _client.Connected)
+                    // Reconnecting tears down the old client first, also one the peer dropped or
+                    // one left from a failed connect. Disconnect takes the same lock again, which
+                    // is allowed because Monitor locks are re-entrant.
+                    if (_client != null)
                         Disconnect();
 
                     _client = new TcpClient();
@@ -55,6 +56,8 @@ namespace QuaroTro.Backend.Services
                 catch (Exception ex)
                 {
                     Console.WriteLine($"✗ 网络连接失败: {ex.Message}");
+                    _client?.Close();
+                    _client = null;
                     _isConnected = false;
                     return false;
                 }
@@ -120,6 +123,10 @@ namespace QuaroTro.Backend.Services
                     if (!command.EndsWith("#"))
                         command += "#";
 
+                    // 丢弃上一条指令超时后迟到的响应，以免被当作本条指令的响应
+                    while (_stream.DataAvailable)
+                        _stream.Read(new byte[1024], 0, 1024);
+
                     // 发送指令
                     byte[] sendData = System.Text.Encoding.ASCII.GetBytes(command);
                     // Only ASCII is sent; characters outside ASCII are encoded as '?'.
@@ -141,18 +148,24 @@ namespace QuaroTro.Backend.Services
                     int pollMs = 50;
                     int iterations = Math.Max(1, maxWaitMs / pollMs);
 
+                    var reply = new StringBuilder();
                     for (int i = 0; i < iterations; i++)
                     {
                         System.Threading.Thread.Sleep(pollMs);
 
-                        // Returns on the first chunk only, up to 1024 bytes. A reply split across
-                        // TCP segments can come back partial, and its remainder is then read by
-                        // the next call.
-                        if (_stream.DataAvailable)
+                        // Chunks are gathered until the reply ends with '#', so a reply split
+                        // across TCP segments or longer than 1024 bytes comes back whole. A
+                        // reply without '#' is returned as it stands when the wait ends.
+                        while (_stream.DataAvailable)
                         {
                             byte[] readBuffer = new byte[1024];
                             int bytesRead = _stream.Read(readBuffer, 0, readBuffer.Length);
-                            string result = System.Text.Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim().TrimEnd('#');
+                            reply.Append(System.Text.Encoding.ASCII.GetString(readBuffer, 0, bytesRead));
+                        }
+
+                        if (reply.ToString().TrimEnd().EndsWith("#") || (i == iterations - 1 && reply.Length > 0))
+                        {
+                            string result = reply.ToString().Trim().TrimEnd('#');
 
                             Console.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] ← 接收: {result}");
                             return result;

@@ -328,7 +328,7 @@ namespace QuaroTro.Backend.Services
         /// <summary>
         /// The WQL name filters are fixed to both chip families, so the result is checked again
         /// below against this family's VID and keywords. A CP210x row returned to a CH340 probe is
-        /// skipped.
+        /// skipped, and so is a device that no driver is bound to (empty Service).
         /// </summary>
         private static DriverProbeResult ProbePnPEntity(string vidToken, string[] nameKeywords)
         {
@@ -336,7 +336,7 @@ namespace QuaroTro.Backend.Services
             {
                 // vidToken is inserted into the query as-is; callers pass only fixed literals.
                 using (var searcher = new ManagementObjectSearcher(
-                    $"SELECT Name, PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE '%{vidToken}%' OR Name LIKE '%CH340%' OR Name LIKE '%CH341%' OR Name LIKE '%CP210%' OR Name LIKE '%Silicon Labs%'"))
+                    $"SELECT Name, PNPDeviceID, Service FROM Win32_PnPEntity WHERE PNPDeviceID LIKE '%{vidToken}%' OR Name LIKE '%CH340%' OR Name LIKE '%CH341%' OR Name LIKE '%CP210%' OR Name LIKE '%Silicon Labs%'"))
                 {
                     foreach (ManagementBaseObject row in searcher.Get())
                     {
@@ -352,7 +352,8 @@ namespace QuaroTro.Backend.Services
                                          pnp.IndexOf(vidToken, StringComparison.OrdinalIgnoreCase) >= 0;
                         var matchedName = ContainsAny(name, nameKeywords);
 
-                        if (!matchedVid && !matchedName)
+                        var service = row["Service"]?.ToString() ?? string.Empty;
+                        if ((!matchedVid && !matchedName) || string.IsNullOrEmpty(service))
                             continue;
 
                         return new DriverProbeResult

@@ -55,6 +55,20 @@ namespace QuaroTro.Backend.Tests
         }
 
         [Fact]
+        public void TcpRepliesInPartsOrLateStayWithTheirCommands()
+        {
+            // The first reply comes in two writes; the one to :GR# comes after the 2 s wait.
+            using (var peer = new FakePeer("On-|Step", "4.24s", "nNpHE", "|||||||||12:00:00", "+45*00:00"))
+            {
+                AssertMountIdentified(Api.Post("api/connection/connect", new { type = "network", ip = "127.0.0.1", port = peer.Port }));
+                Assert.Equal("", Api.Post("api/device/debugcommand", new { command = ":GR#" })["response"]);
+                System.Threading.Thread.Sleep(1500);
+                Assert.Equal("+45*00:00", Api.Post("api/device/debugcommand", new { command = ":GD#" })["response"]);
+                Api.Post("api/connection/disconnect");
+            }
+        }
+
+        [Fact]
         public void SerialMountThatFallsSilentIsDisconnectedAfterThreeTimeouts()
         {
             using (var peer = new FakePeer("On-Step", "4.24s", "nNpHE"))

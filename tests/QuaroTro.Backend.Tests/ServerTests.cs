@@ -24,6 +24,20 @@ namespace QuaroTro.Backend.Tests
             Assert.Equal("/api/nothing/here", body["path"]);
         }
 
+        [Fact]
+        public void PagesFromOtherOriginsAreRefused()
+        {
+            using (var mount = new ConnectedMount(connect: false))
+            {
+                var connect = new { type = "network", ip = "127.0.0.1", port = mount.Simulator.Port };
+                Assert.Equal(HttpStatusCode.Forbidden, Api.Send(HttpMethod.Post, "api/connection/connect", connect, "http://evil.example").status);
+                Assert.Equal(false, Api.Get("api/connection/status")["isConnected"]);
+
+                Assert.Equal(HttpStatusCode.OK, Api.Send(HttpMethod.Post, "api/connection/connect", connect, "http://localhost:8080").status);
+                Assert.Equal(true, Api.Get("api/connection/status")["isConnected"]);
+            }
+        }
+
         [Theory]
         [InlineData(":Q#", true)]
         [InlineData(" :Mn# ", true)]

@@ -38,13 +38,14 @@ namespace QuaroTro.Backend.Tests
             return port;
         }
 
-        public static (HttpStatusCode status, Dictionary<string, object> body) Send(HttpMethod method, string path, object body = null)
+        public static (HttpStatusCode status, Dictionary<string, object> body) Send(HttpMethod method, string path, object body = null, string origin = null)
         {
             var request = new HttpRequestMessage(method, BaseUrl.Value + path.TrimStart('/'))
             {
                 Content = method == HttpMethod.Get ? null
                     : new StringContent(body == null ? string.Empty : Json.Serialize(body), Encoding.UTF8, "application/json")
             };
+            if (origin != null) request.Headers.Add("Origin", origin);
             using (var response = Client.SendAsync(request).Result)
             {
                 string text = response.Content.ReadAsStringAsync().Result;
@@ -115,7 +116,7 @@ namespace QuaroTro.Backend.Tests
         }
     }
 
-    /// <summary>A TCP peer that answers each command with the next of its replies, then stays silent.</summary>
+    /// <summary>A TCP peer that answers each command with the next of its replies, then stays silent; it pauses 300 ms at each '|' in a reply.</summary>
     internal sealed class FakePeer : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
@@ -135,8 +136,12 @@ namespace QuaroTro.Backend.Tests
                         while ((b = stream.ReadByte()) >= 0)
                         {
                             if (b != '#' || answered == replies.Length) continue;
-                            byte[] bytes = Encoding.ASCII.GetBytes(replies[answered++] + "#");
-                            stream.Write(bytes, 0, bytes.Length);
+                            string[] parts = (replies[answered++] + "#").Split('|');
+                            for (int i = 0; i < parts.Length; i++)
+                            {
+                                if (i > 0) Thread.Sleep(300);
+                                stream.Write(Encoding.ASCII.GetBytes(parts[i]), 0, parts[i].Length);
+                            }
                         }
                     }
                 }
