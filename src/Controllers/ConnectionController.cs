@@ -413,7 +413,7 @@ namespace QuaroTro.Backend.Controllers
                 var driverInfo = _deviceManager.GetOnStepDriverInfo();
                 var available = false;
                 var version = string.Empty;
-                var progId = "ASCOM.OnStep.Telescope";
+                var progId = AscomService.ProgIdOnStep;
 
                 if (driverInfo != null)
                 {
@@ -457,7 +457,7 @@ namespace QuaroTro.Backend.Controllers
                     success = false,
                     available = false,
                     version = string.Empty,
-                    progId = "ASCOM.OnStep.Telescope",
+                    progId = AscomService.ProgIdOnStep,
                     error = ex.Message
                 };
             }
@@ -470,7 +470,7 @@ namespace QuaroTro.Backend.Controllers
                 var driverInfo = _deviceManager.GetQuaroTroDriverInfo();
                 var available = false;
                 var version = string.Empty;
-                var progId = "ASCOM.QUAROTRO.Telescope";
+                var progId = AscomService.ProgIdQuaroTro;
 
                 if (driverInfo != null)
                 {
@@ -514,7 +514,7 @@ namespace QuaroTro.Backend.Controllers
                     success = false,
                     available = false,
                     version = string.Empty,
-                    progId = "ASCOM.QUAROTRO.Telescope",
+                    progId = AscomService.ProgIdQuaroTro,
                     error = ex.Message
                 };
             }

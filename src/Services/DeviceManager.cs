@@ -249,7 +249,7 @@ namespace QuaroTro.Backend.Services
                 {
                     isInstalled = false,
                     driverName = string.Empty,
-                    driverProgId = "ASCOM.OnStep.Telescope"
+                    driverProgId = AscomService.ProgIdOnStep
                 };
             }
             return _ascomService.GetOnStepDriverInfo();
@@ -266,7 +266,7 @@ namespace QuaroTro.Backend.Services
                 {
                     isInstalled = false,
                     driverName = string.Empty,
-                    driverProgId = "ASCOM.QUAROTRO.Telescope"
+                    driverProgId = AscomService.ProgIdQuaroTro
                 };
             }
             return _ascomService.GetQuaroTroDriverInfo();
