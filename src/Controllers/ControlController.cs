@@ -126,7 +126,7 @@ namespace QuaroTro.Backend.Controllers
             // The clamp to 90°00'00" is kept even though the input is already clamped to ±90, so
             // the printed value can never pass the pole.
             long displayArcseconds = Math.Min(
-                (long)maximumArcseconds,
+                maximumArcseconds,
                 totalArcseconds);
             return string.Format(
                 CultureInfo.InvariantCulture,
@@ -625,7 +625,7 @@ namespace QuaroTro.Backend.Controllers
                     // including one that begins with an error digit, counts as a refusal.
                     bool success = resp == "0";
 
-                    return (object)new
+                    return new
                     {
                         success,
                         message = success ? "GOTO 指令已接受" : "设备未接受 GOTO 指令",
@@ -712,7 +712,7 @@ namespace QuaroTro.Backend.Controllers
                     // This short pause gives the mount time after :CM# before the driver lock is
                     // released to the next command.
                     Thread.Sleep(80);
-                    return (object)new
+                    return new
                     {
                         success = true,
                         message = "同步指令已发送",
@@ -928,7 +928,7 @@ namespace QuaroTro.Backend.Controllers
                     // The :MP# response is a single numeric acknowledgement.
                     // Do not accept incidental digits embedded in a textual error.
                     bool success = normalized == "0";
-                    return (object)new { success, response = resp ?? string.Empty, normalized, message = success ? "极轴校准指令已接受" : "极轴校准指令被拒绝", error = success ? null : "设备未接受极轴校准指令" };
+                    return new { success, response = resp ?? string.Empty, normalized, message = success ? "极轴校准指令已接受" : "极轴校准指令被拒绝", error = success ? null : "设备未接受极轴校准指令" };
                 });
             }
             catch (Exception ex)
@@ -954,7 +954,7 @@ namespace QuaroTro.Backend.Controllers
                         try { status = _deviceManager.SendCommand(":GU"); }
                         catch { }
                     }
-                    return (object)new { success, message = success ? "跟踪已启用" : "启用跟踪失败", response = resp, status = status, error = success ? null : "设备未返回成功应答" };
+                    return new { success, message = success ? "跟踪已启用" : "启用跟踪失败", response = resp, status = status, error = success ? null : "设备未返回成功应答" };
                 });
             }
             catch (Exception ex)
@@ -978,7 +978,7 @@ namespace QuaroTro.Backend.Controllers
                         try { status = _deviceManager.SendCommand(":GU"); }
                         catch { }
                     }
-                    return (object)new { success, message = success ? "跟踪已关闭" : "关闭跟踪失败", response = resp, status = status, error = success ? null : "设备未返回成功应答" };
+                    return new { success, message = success ? "跟踪已关闭" : "关闭跟踪失败", response = resp, status = status, error = success ? null : "设备未返回成功应答" };
                 });
             }
             catch (Exception ex)

@@ -259,7 +259,7 @@ namespace QuaroTro.Backend.Controllers
                         if (!ControlController.IsSuccessAck(_deviceManager.SendCommand(command)))
                             return new { success = false, error = $"设备拒绝{name}: {value}" };
                     }
-                    return (object)new { success = true, message = "设置已生效" };
+                    return new { success = true, message = "设置已生效" };
                 });
             }
             catch (Exception ex)
