@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
-using QuaroTro.Backend.Services;
-using QuaroTro.Backend.Controllers;
 
 namespace QuaroTro.Backend
 {

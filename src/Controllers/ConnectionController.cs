@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 using QuaroTro.Backend.Services;
 
 namespace QuaroTro.Backend.Controllers

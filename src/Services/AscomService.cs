@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Threading;
-using System.Dynamic;
 using Microsoft.Win32;
 
 namespace QuaroTro.Backend.Services
@@ -136,7 +135,7 @@ namespace QuaroTro.Backend.Services
             return TryGetPlatformVersionFromRegistry();
         }
 
-        private static string FormatAssemblyVersion(System.Reflection.Assembly assembly)
+        private static string FormatAssemblyVersion(Assembly assembly)
         {
             if (assembly == null)
                 return null;
@@ -144,7 +143,7 @@ namespace QuaroTro.Backend.Services
             // The informational version is used first because it can carry the full release
             // string. The assembly version is the fallback when that attribute is missing or
             // blank.
-            var informationalVersion = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>();
+            var informationalVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
             if (informationalVersion != null && !string.IsNullOrWhiteSpace(informationalVersion.InformationalVersion))
             {
                 // e.g. "6.7.3+build" -> "6.7.3"
@@ -385,7 +384,7 @@ namespace QuaroTro.Backend.Services
             // The exact (string, string) overload is requested so the call binds to the
             // two-argument GetValue. If that overload is missing, null is returned.
             var profileRead = _profileType.GetMethod("GetValue",
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance,
+                BindingFlags.Public | BindingFlags.Instance,
                 null,
                 new Type[] { typeof(string), typeof(string) },
                 null);
@@ -463,7 +462,7 @@ namespace QuaroTro.Backend.Services
                     // made by Initialize.
                     _profile = Activator.CreateInstance(_profileType);
                     var profileWrite = _profileType.GetMethod("WriteValue",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance,
+                        BindingFlags.Public | BindingFlags.Instance,
                         null,
                         new Type[] { typeof(string), typeof(string), typeof(string) },
                         null);

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.IO.Ports;
 
 namespace QuaroTro.Backend.Services
 {

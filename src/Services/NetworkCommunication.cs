@@ -1,7 +1,6 @@
 using System;
 using System.Net.Sockets;
 using System.Text;
-using System.Timers;
 
 namespace QuaroTro.Backend.Services
 {
@@ -128,7 +127,7 @@ namespace QuaroTro.Backend.Services
                         _stream.Read(new byte[1024], 0, 1024);
 
                     // 发送指令
-                    byte[] sendData = System.Text.Encoding.ASCII.GetBytes(command);
+                    byte[] sendData = Encoding.ASCII.GetBytes(command);
                     // Only ASCII is sent; characters outside ASCII are encoded as '?'.
                     _stream.Write(sendData, 0, sendData.Length);
                     _stream.Flush();
@@ -160,7 +159,7 @@ namespace QuaroTro.Backend.Services
                         {
                             byte[] readBuffer = new byte[1024];
                             int bytesRead = _stream.Read(readBuffer, 0, readBuffer.Length);
-                            reply.Append(System.Text.Encoding.ASCII.GetString(readBuffer, 0, bytesRead));
+                            reply.Append(Encoding.ASCII.GetString(readBuffer, 0, bytesRead));
                         }
 
                         if (reply.ToString().TrimEnd().EndsWith("#") || (i == iterations - 1 && reply.Length > 0))
@@ -207,7 +206,7 @@ namespace QuaroTro.Backend.Services
                     {
                         byte[] readBuffer = new byte[1024];
                         int bytesRead = _stream.Read(readBuffer, 0, readBuffer.Length);
-                        string response = System.Text.Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim();
+                        string response = Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim();
                         return response;
                     }
 
