@@ -297,13 +297,13 @@ namespace QuaroTro.Backend.Services
             if (string.IsNullOrWhiteSpace(registryKeyword))
                 return null;
 
-            string[] asDeviceRoots =
+            string[] ascomRoots =
             {
                 @"SOFTWARE\ASCOM",
                 @"SOFTWARE\WOW6432Node\ASCOM"
             };
 
-            foreach (var root in asDeviceRoots)
+            foreach (var root in ascomRoots)
             {
                 try
                 {

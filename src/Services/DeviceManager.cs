@@ -23,7 +23,7 @@ namespace QuaroTro.Backend.Services
         private readonly object _commandTransactionLock = new object();
         
         /// <summary>
-        /// GU 指令的响应值（G?N#）
+        /// GVN 指令的响应值（:GVN#，固件版本）
         /// </summary>
         public string GvnResponse { get; private set; } = string.Empty;
         

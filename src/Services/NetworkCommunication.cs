@@ -105,7 +105,7 @@ namespace QuaroTro.Backend.Services
         }
 
         /// <summary>
-        /// 发送指令并按指定超时读取响应（ALIAS2 等长耗时指令使用）
+        /// 发送指令并按指定超时读取响应（长耗时指令使用）
         /// </summary>
         public string SendCommand(string command, int responseTimeoutMs)
         {
@@ -134,7 +134,7 @@ namespace QuaroTro.Backend.Services
 
                     Console.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] → 发送: {command.TrimEnd('#')}");
 
-                    // 部分指令（如 MG9190#）仅控制硬件，不会向 GUI 回传——不读响应以免清空 GetConnection 的发送端缓冲
+                    // 部分指令仅控制硬件，不会回传——不读响应
                     if (CommandResponsePolicy.IsNoResponseCommand(command))
                     {
                         Console.WriteLine($"! 指令允许无回传，跳过响应读取: {command.TrimEnd('#')}");
@@ -206,8 +206,7 @@ namespace QuaroTro.Backend.Services
                     {
                         byte[] readBuffer = new byte[1024];
                         int bytesRead = _stream.Read(readBuffer, 0, readBuffer.Length);
-                        string response = Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim();
-                        return response;
+                        return Encoding.ASCII.GetString(readBuffer, 0, bytesRead).Trim();
                     }
 
                     return string.Empty;
